@@ -381,9 +381,8 @@ namespace MessageConverter3
                 }
             }
             Log.LogText(dbTables["message"].data.Count + " total messages");
-            // This is the total row count of the message table including rows already in the DB,
-            // not only the newly added ones.
-            added = dbTables["message"].data.Count;
+            // Each sms of the XML added one message row.
+            added = xmlTable.data.Count;
 
             // save tables
             SetStatus("Saving chat...");
