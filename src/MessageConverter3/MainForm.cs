@@ -151,7 +151,8 @@ namespace MessageConverter3
 
         /// <summary>
         /// The three checks below run in order and each later match overrides the earlier one, so a
-        /// valid edit copy enables Merge even if the source paths were later cleared.
+        /// valid edit copy with loaded tables enables Merge even if the source paths were later
+        /// cleared.
         /// </summary>
         private void UpdateButtons()
         {
@@ -203,7 +204,8 @@ namespace MessageConverter3
 
                 // files loaded - allow merge
                 if (File.Exists(textBoxDBEdit.Text)
-                  && Path.GetExtension(textBoxDBEdit.Text).ToLowerInvariant() == ".db".ToLowerInvariant())
+                  && Path.GetExtension(textBoxDBEdit.Text).ToLowerInvariant() == ".db".ToLowerInvariant()
+                  && dbTables != null)
                 {
                     button1.Enabled = true;
                     button2.Enabled = true;
@@ -232,20 +234,23 @@ namespace MessageConverter3
         }
 
         /// <summary>
-        /// Runs on a worker thread but reads the text boxes and shows a MessageBox directly.
+        /// Runs on a worker thread: the paths are read through the UI thread, a MessageBox is shown
+        /// directly.
         /// </summary>
         private void LoadFilesAsync(object sender, DoWorkEventArgs e)
         {
             try
             {
-                if (!File.Exists(textBoxDB.Text))
+                string dbFile = (string)Invoke(new Func<string>(() => { return textBoxDB.Text; }));
+                string xmlFile = (string)Invoke(new Func<string>(() => { return textBoxXML.Text; }));
+                if (!File.Exists(dbFile))
                 {
                     Log.ShowError("DB file missing");
                     return;
                 }
 
                 // copy db file for editing, show warning if edited file aleady exists
-                string newFile = textBoxDB.Text.Replace(Path.GetExtension(textBoxDB.Text), "_modified" + Path.GetExtension(textBoxDB.Text));
+                string newFile = Path.Combine(Path.GetDirectoryName(dbFile), Path.GetFileNameWithoutExtension(dbFile) + "_modified" + Path.GetExtension(dbFile));
                 // Answering No returns before tables are loaded, but the edit path text box keeps
                 // any earlier value.
                 if (File.Exists(newFile))
@@ -273,15 +278,15 @@ namespace MessageConverter3
                     }
                 }
                 // All later writes go to this copy; the selected original is only read.
-                File.Copy(textBoxDB.Text, newFile, true);
+                File.Copy(dbFile, newFile, true);
                 SetTextBoxDBEdit(newFile);
 
                 // get DB tables
-                dbTables = LoadTables(textBoxDB.Text);
+                dbTables = LoadTables(dbFile);
 
                 // get XML tables
                 xmlTable = new Table("xml");
-                xmlTable.ReadDataFromXML(textBoxXML.Text);
+                xmlTable.ReadDataFromXML(xmlFile);
 
                 // reply
                 if (dbTables == null || dbTables.Count < 1)
@@ -315,29 +320,31 @@ namespace MessageConverter3
 
             try
             {
-                SQLiteConnection conn = new SQLiteConnection("Data Source=" + file + "; Version=3; UseUTF16Encoding=True;");
-                conn.Open();
-
-                string query = "SELECT name FROM sqlite_master WHERE type='table' ORDER BY name;";
-                SQLiteCommand cmd = new SQLiteCommand(query, conn);
-
-                var reader = cmd.ExecuteReader();
-                if (reader.HasRows)
+                using (SQLiteConnection conn = new SQLiteConnection("Data Source=" + file + "; Version=3; UseUTF16Encoding=True;"))
                 {
-                    while (reader.Read())
+                    conn.Open();
+
+                    string query = "SELECT name FROM sqlite_master WHERE type='table' ORDER BY name;";
+                    SQLiteCommand cmd = new SQLiteCommand(query, conn);
+
+                    var reader = cmd.ExecuteReader();
+                    if (reader.HasRows)
                     {
-                        string tableName = reader.GetValue(0).ToString();
-                        Table table = new Table(tableName);
-                        // Each table opens its own connection to the same file while this reader
-                        // stays open.
-                        table.ReadDataFromDB(file);
-                        tables.Add(tableName, table);
+                        while (reader.Read())
+                        {
+                            string tableName = reader.GetValue(0).ToString();
+                            Table table = new Table(tableName);
+                            // Each table opens its own connection to the same file while this reader
+                            // stays open.
+                            table.ReadDataFromDB(file);
+                            tables.Add(tableName, table);
+                        }
+                        reader.Close();
                     }
-                    reader.Close();
-                }
-                else
-                {
-                    Log.LogText("no row found in " + file);
+                    else
+                    {
+                        Log.LogText("no row found in " + file);
+                    }
                 }
             }
             catch (Exception ex)
@@ -429,6 +436,12 @@ namespace MessageConverter3
         private void FilesMerged(object sender, RunWorkerCompletedEventArgs e)
         {
             bgWorker = null;
+            // The merge has added the XML to these tables; Merge waits for the next Load.
+            dbTables = null;
+            if (e.Error != null)
+            {
+                Log.ShowError(e.Error.ToString());
+            }
             UpdateButtons();
         }
 
@@ -547,6 +560,11 @@ namespace MessageConverter3
         private int LastIndexForTable(string table, string index)
         {
             int i = -9;
+            // An empty table has no last row; its first id is then 1.
+            if (dbTables[table].data.Count == 0)
+            {
+                return 0;
+            }
             if (!Int32.TryParse(dbTables[table].data[dbTables[table].data.Count-1][index].ToString(), out i))
             {
                 Log.ShowError("unable to parse last row id to int");

@@ -133,9 +133,13 @@ namespace MessageConverter3
                 return;
             }
 
-            // Column names come from the first sms element; if there is none, test is null and the
-            // loop throws.
+            // Column names come from the first sms element; a backup without one loads no table.
             XElement test = doc.Root.Element("sms");            
+            if (test == null)
+            {
+                Log.LogText("no sms found in xml");
+                return;
+            }
             foreach (XAttribute att in test.Attributes())
             {
                 columns.Add(att.Name.ToString());
@@ -144,13 +148,10 @@ namespace MessageConverter3
             foreach (XElement elem in doc.Root.Elements("sms"))
             {
                 Dictionary<string, object> sms = new Dictionary<string, object>();
-                int row = 0;
                 foreach (XAttribute att in elem.Attributes())
                 {
-                    // Attributes are mapped by position, so every sms element must have the first
-                    // one's attributes in the same order; extra ones run past the column list.
-                    sms.Add(columns[row], att.Value);
-                    row++;
+                    // Attributes are mapped by name, whatever their order and number.
+                    sms.Add(att.Name.ToString(), att.Value);
                 }
                 data.Add(sms);
             }
@@ -189,11 +190,14 @@ namespace MessageConverter3
                         // insert into table values ( @p0, @p1, @p2);
                         SQLiteCommand insertCommand = new SQLiteCommand(conn);
                         string insert = "insert OR IGNORE into " + QuoteIdentifier(tableName) + "(";
+                        // Only the table's columns that the row holds are named, in the table's
+                        // order; the others take their defaults.
+                        List<string> rowColumns = columns.Where(row.ContainsKey).ToList();
                         int colNum = 0;
-                        foreach (string column in columns)
+                        foreach (string column in rowColumns)
                         {
                             insert += QuoteIdentifier(column);
-                            if (colNum < columns.Count - 1)
+                            if (colNum < rowColumns.Count - 1)
                             {
                                 insert += ", ";
                             }
@@ -202,21 +206,15 @@ namespace MessageConverter3
 
                         insert += ") values (";
                         colNum = 0;
-                        // Values are bound in dictionary order against the column list, so each
-                        // row must have been built with the columns in the table's order.
-                        foreach (object value in row.Values)
+                        foreach (object value in rowColumns.Select(column => row[column]))
                         {
                             string paramName = "@p" + colNum;
-                            object newval = DBNull.Value;
-                            if (value != null)
-                            {
-                                // Every non-null value is bound as text, and null becomes SQL
-                                // NULL.
-                                newval = value.ToString();
-                            }
+                            // Values are bound as read or built: null and DBNull become SQL NULL,
+                            // blobs stay blobs.
+                            object newval = value ?? DBNull.Value;
                             insert += paramName;
                             insertCommand.Parameters.AddWithValue(paramName, newval);
-                            if (colNum < columns.Count - 1)
+                            if (colNum < rowColumns.Count - 1)
                             {
                                 insert += ", ";
                             }

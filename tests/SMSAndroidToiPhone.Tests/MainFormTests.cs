@@ -3,6 +3,7 @@ using System.ComponentModel;
 using System.Data.SQLite;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Text;
 using System.Threading;
@@ -18,36 +19,50 @@ namespace SMSAndroidToiPhone.Tests
     /// </summary>
     public class MainFormTests : IDisposable
     {
-        const string MessageColumns = "guid TEXT, text TEXT, replace INTEGER, service_center TEXT, handle_id INTEGER, subject TEXT, country TEXT, attributedBody BLOB, version INTEGER, type INTEGER, service TEXT, account TEXT, account_guid TEXT, error INTEGER, date INTEGER, date_read INTEGER, date_delivered INTEGER, is_delivered INTEGER, is_finished INTEGER, is_emote INTEGER, is_from_me INTEGER, is_empty INTEGER, is_delayed INTEGER, is_auto_reply INTEGER, is_prepared INTEGER, is_read INTEGER, is_system_message INTEGER, is_sent INTEGER, has_dd_results INTEGER, is_service_message INTEGER, is_forward INTEGER, was_downgraded INTEGER, is_archive INTEGER, cache_has_attachements INTEGER, cache_roomnames TEXT, was_data_detected INTEGER, was_deduplicated INTEGER";
+        const string MessageColumns = "guid TEXT, text TEXT, replace INTEGER, service_center TEXT, handle_id INTEGER, subject TEXT, country TEXT, attributedBody BLOB, version INTEGER, type INTEGER, service TEXT, account TEXT, account_guid TEXT, error INTEGER, date INTEGER, date_read INTEGER, date_delivered INTEGER, is_delivered INTEGER, is_finished INTEGER, is_emote INTEGER, is_from_me INTEGER, is_empty INTEGER, is_delayed INTEGER, is_auto_reply INTEGER, is_prepared INTEGER, is_read INTEGER, is_system_message INTEGER, is_sent INTEGER, has_dd_results INTEGER, is_service_message INTEGER, is_forward INTEGER, was_downgraded INTEGER, is_archive INTEGER, cache_has_attachements INTEGER, cache_roomnames TEXT, was_data_detected INTEGER, was_deduplicated INTEGER, item_type INTEGER DEFAULT 0";
 
         readonly string dir = Path.Combine(Path.GetTempPath(), "mergetest_" + Guid.NewGuid().ToString("N"));
         readonly MainForm form = new MainForm();
+        readonly System.Windows.Forms.Timer dialogCloser = new System.Windows.Forms.Timer { Interval = 200 };
 
         public MainFormTests()
         {
             Directory.CreateDirectory(dir);
             form.Show();
+            // Closes the program's message boxes, as a user's OK does.
+            dialogCloser.Tick += (sender, e) =>
+            {
+                foreach (Form open in Application.OpenForms.Cast<Form>().Where(open => open != form).ToList())
+                {
+                    open.BeginInvoke(new MethodInvoker(open.Close));
+                }
+            };
+            dialogCloser.Start();
         }
 
         public void Dispose()
         {
+            dialogCloser.Dispose();
             form.Close();
             Directory.Delete(dir, true);
         }
 
-        string MakeDB()
+        string MakeDB(bool withRows = true)
         {
             string file = Path.Combine(dir, "sms.db");
             Execute(file, "CREATE TABLE message (ROWID INTEGER PRIMARY KEY, " + MessageColumns + ");"
                 + "CREATE TABLE handle (ROWID INTEGER PRIMARY KEY, id TEXT, country TEXT, service TEXT, uncanonicalized_id TEXT);"
                 + "CREATE TABLE chat (ROWID INTEGER PRIMARY KEY, guid TEXT, style INTEGER, state INTEGER, account_id TEXT, properties BLOB, chat_identifier TEXT, service_name TEXT, room_name TEXT, account_login TEXT, is_archived INTEGER, last_addressed_handle TEXT);"
                 + "CREATE TABLE chat_handle_join (chat_id INTEGER, handle_id INTEGER, UNIQUE (chat_id, handle_id));"
-                + "CREATE TABLE chat_message_join (chat_id INTEGER, message_id INTEGER, PRIMARY KEY (chat_id, message_id));"
-                + "INSERT INTO handle VALUES (1, '+393331234567', 'it', 'SMS', NULL);"
-                + "INSERT INTO chat (ROWID, guid, style, state, chat_identifier, service_name) VALUES (1, 'SMS;-;+393331234567', 45, 3, '+393331234567', 'SMS');"
-                + "INSERT INTO chat_handle_join VALUES (1, 1);"
-                + "INSERT INTO message (ROWID, guid, text, handle_id, date) VALUES (1, 'old', 'old message', 1, 400000000);"
-                + "INSERT INTO chat_message_join VALUES (1, 1);");
+                + "CREATE TABLE chat_message_join (chat_id INTEGER, message_id INTEGER, PRIMARY KEY (chat_id, message_id));");
+            if (withRows)
+            {
+                Execute(file, "INSERT INTO handle VALUES (1, '+393331234567', 'it', 'SMS', NULL);"
+                    + "INSERT INTO chat (ROWID, guid, style, state, chat_identifier, service_name) VALUES (1, 'SMS;-;+393331234567', 45, 3, '+393331234567', 'SMS');"
+                    + "INSERT INTO chat_handle_join VALUES (1, 1);"
+                    + "INSERT INTO message (ROWID, guid, text, handle_id, date) VALUES (1, 'old', 'old message', 1, 400000000);"
+                    + "INSERT INTO chat_message_join VALUES (1, 1);");
+            }
             return file;
         }
 
@@ -165,12 +180,14 @@ namespace SMSAndroidToiPhone.Tests
         {
             string copy = Load(MakeDB(), MakeXML(
                 Sms("333 123 4567", 1400000000000, 1, "received"),
-                Sms("+39 333 1234567", 1400000060000, 2, "sent"),
+                "body=\"sent\" sub_id=\"1\" type=\"2\" date=\"1400000060000\" address=\"+39 333 1234567\"",
                 Sms("3470000000", 946684800000, 1, "new number before 2001")));
 
             Click("button4");
 
             Assert.Equal("Done: 3 messages added", Text("labelStatus"));
+            // a second merge would add the same messages again
+            Assert.False(Enabled("button4"));
             Assert.Equal(4, Count(copy, "SELECT count(*) FROM message"));
             Assert.Equal(1, Count(copy, "SELECT count(*) FROM message WHERE ROWID = 2 AND text = 'received' AND handle_id = 1 AND date = 421692800 AND is_from_me = 0 AND is_sent = 0 AND is_read = 1 AND is_delivered = 1"));
             Assert.Equal(1, Count(copy, "SELECT count(*) FROM message WHERE ROWID = 3 AND text = 'sent' AND handle_id = 1 AND date = 421692860 AND is_from_me = 1 AND is_sent = 1 AND is_read = 0 AND is_delivered = 0"));
@@ -182,6 +199,30 @@ namespace SMSAndroidToiPhone.Tests
             Assert.Equal(1, Count(copy, "SELECT count(*) FROM chat_handle_join WHERE chat_id = 2 AND handle_id = 2"));
             Assert.Equal(3, Count(copy, "SELECT count(*) FROM chat_message_join WHERE chat_id = 1"));
             Assert.Equal(1, Count(copy, "SELECT count(*) FROM chat_message_join WHERE chat_id = 2 AND message_id = 4"));
+        }
+
+        [Fact]
+        public void MergeIntoEmptyTablesStartsTheirIdsAtOne()
+        {
+            string copy = Load(MakeDB(false), MakeXML(Sms("3470000000", 1400000000000, 1, "first")));
+
+            Click("button4");
+
+            Assert.Equal("Done: 1 messages added", Text("labelStatus"));
+            Assert.Equal(1, Count(copy, "SELECT count(*) FROM message WHERE ROWID = 1 AND text = 'first' AND handle_id = 1"));
+            Assert.Equal(1, Count(copy, "SELECT count(*) FROM chat_message_join WHERE chat_id = 1 AND message_id = 1"));
+        }
+
+        [Fact]
+        public void MergeShowsAnErrorThatStopsIt()
+        {
+            string db = MakeDB();
+            Execute(db, "DROP TABLE chat_handle_join;");
+            Load(db, MakeXML(Sms("3470000000", 1400000000000, 1, "hi")));
+
+            Click("button4");
+
+            Assert.StartsWith("System.Collections.Generic.KeyNotFoundException", Text("labelStatus"));
         }
 
         [Fact]
