@@ -32,7 +32,7 @@ namespace SMSAndroidToiPhone.Tests
             // Closes the program's message boxes, as a user's OK does.
             dialogCloser.Tick += (sender, e) =>
             {
-                foreach (Form open in Application.OpenForms.Cast<Form>().Where(open => open != form).ToList())
+                foreach (Form open in Application.OpenForms.Cast<Form>().Where(other => other != form).ToList())
                 {
                     open.BeginInvoke(new MethodInvoker(open.Close));
                 }
