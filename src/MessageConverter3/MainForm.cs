@@ -513,7 +513,7 @@ namespace MessageConverter3
             msg.Add("is_forward", 0);
             msg.Add("was_downgraded", 0);
             msg.Add("is_archive", 0);
-            msg.Add("cache_has_attachements", 0);
+            msg.Add("cache_has_attachments", 0);
             msg.Add("cache_roomnames", null);
             msg.Add("was_data_detected", 0);
             msg.Add("was_deduplicated", 0);
