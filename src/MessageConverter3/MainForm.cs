@@ -177,10 +177,10 @@ namespace MessageConverter3
                 // files not selected
                 if (String.IsNullOrEmpty(textBoxDB.Text)
                     || !File.Exists(textBoxDB.Text)
-                    || Path.GetExtension(textBoxDB.Text).ToLowerInvariant() != ".db".ToLowerInvariant()
+                    || Path.GetExtension(textBoxDB.Text).ToLowerInvariant() != ".db"
                     || String.IsNullOrEmpty(textBoxXML.Text)
                     || !File.Exists(textBoxXML.Text)
-                    || Path.GetExtension(textBoxXML.Text).ToLowerInvariant() != ".xml".ToLowerInvariant())
+                    || Path.GetExtension(textBoxXML.Text).ToLowerInvariant() != ".xml")
                 {
                     button1.Enabled = true;
                     button2.Enabled = true;
@@ -191,9 +191,9 @@ namespace MessageConverter3
 
                 // files selected, not loaded yet
                 if (File.Exists(textBoxDB.Text)
-                    && Path.GetExtension(textBoxDB.Text).ToLowerInvariant() == ".db".ToLowerInvariant()
+                    && Path.GetExtension(textBoxDB.Text).ToLowerInvariant() == ".db"
                     && File.Exists(textBoxXML.Text)
-                    && Path.GetExtension(textBoxXML.Text).ToLowerInvariant() == ".xml".ToLowerInvariant())
+                    && Path.GetExtension(textBoxXML.Text).ToLowerInvariant() == ".xml")
                 {
                     button1.Enabled = true;
                     button2.Enabled = true;
@@ -204,7 +204,7 @@ namespace MessageConverter3
 
                 // files loaded - allow merge
                 if (File.Exists(textBoxDBEdit.Text)
-                  && Path.GetExtension(textBoxDBEdit.Text).ToLowerInvariant() == ".db".ToLowerInvariant()
+                  && Path.GetExtension(textBoxDBEdit.Text).ToLowerInvariant() == ".db"
                   && dbTables != null)
                 {
                     button1.Enabled = true;
