@@ -521,10 +521,10 @@ namespace MessageConverter3
 
             // add message to chat
             int chatID = ChatForHandle(handleId);
-            Dictionary<string, object> chat = new Dictionary<string, object>();
-            chat.Add("chat_id", chatID);
-            chat.Add("message_id", rowId);
-            dbTables["chat_message_join"].data.Add(chat);
+            Dictionary<string, object> join = new Dictionary<string, object>();
+            join.Add("chat_id", chatID);
+            join.Add("message_id", rowId);
+            dbTables["chat_message_join"].data.Add(join);
             
         }
 

@@ -134,13 +134,13 @@ namespace MessageConverter3
             }
 
             // Column names come from the first sms element; a backup without one loads no table.
-            XElement test = doc.Root.Element("sms");            
-            if (test == null)
+            XElement firstSms = doc.Root.Element("sms");            
+            if (firstSms == null)
             {
                 Log.LogText("no sms found in xml");
                 return;
             }
-            foreach (XAttribute att in test.Attributes())
+            foreach (XAttribute att in firstSms.Attributes())
             {
                 columns.Add(att.Name.ToString());
             }
