@@ -209,11 +209,10 @@ namespace MessageConverter3
                         foreach (object value in rowColumns.Select(column => row[column]))
                         {
                             string paramName = "@p" + colNum;
+                            insert += paramName;
                             // Values are bound as read or built: null and DBNull become SQL NULL,
                             // blobs stay blobs.
-                            object newval = value ?? DBNull.Value;
-                            insert += paramName;
-                            insertCommand.Parameters.AddWithValue(paramName, newval);
+                            insertCommand.Parameters.AddWithValue(paramName, value ?? DBNull.Value);
                             if (colNum < rowColumns.Count - 1)
                             {
                                 insert += ", ";
